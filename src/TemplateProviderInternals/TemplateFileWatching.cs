@@ -396,6 +396,13 @@ namespace TemplateProviderInternals
 
             public FSharpRef<SimpleTemplateTypeProvider.TemplatingProvider> @this;
 
+            [System.Diagnostics.DebuggerNonUserCodeAttribute]
+            internal ProviderInvalidator(System.IO.FileSystemWatcher watcher, FSharpRef<SimpleTemplateTypeProvider.TemplatingProvider> @this)
+            {
+                this.watcher = watcher;
+                this.@this = @this;
+            }
+
             public override Unit Invoke(TArgs e)
             {
                 // CheckThis throws if the cell still holds an uninitialised provider, so watching
