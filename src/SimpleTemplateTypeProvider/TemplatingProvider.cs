@@ -29,28 +29,42 @@ namespace SimpleTemplateTypeProvider
             @this = new FSharpRef<TemplatingProvider>(this);
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var templateType = new ProvidedTypeDefinition(assembly, "SimpleTemplateTypeProvider", "Template", FSharpOption<Type>.Some(typeof(object)), null, null, null, null, null, null);
-            templateType.DefineStaticParameters(FSharpList<ProvidedStaticParameter>.Cons(new ProvidedStaticParameter("template", typeof(string), null), FSharpList<ProvidedStaticParameter>.Empty), new Instantiation(assembly));
+            templateType.DefineStaticParameters(FSharpList<ProvidedStaticParameter>.Cons(new ProvidedStaticParameter("template", typeof(string), null), FSharpList<ProvidedStaticParameter>.Empty), new Instantiation(assembly, config, @this));
             AddNamespace("SimpleTemplateTypeProvider", FSharpList<ProvidedTypeDefinition>.Cons(templateType, FSharpList<ProvidedTypeDefinition>.Empty));
         }
 
         /// <summary>
-        /// Builds the provided type for one template: its holes are the distinct placeholder
-        /// names in order of first appearance, and its constructor takes one string per hole.
+        /// Builds the provided type for one template, read from the file it names when that file
+        /// exists relative to the resolution folder, and watched from then on. Its holes are the
+        /// distinct placeholder names in order of first appearance, and its constructor takes one
+        /// string per hole.
         /// </summary>
         [System.Serializable]
         internal sealed class Instantiation : OptimizedClosures.FSharpFunc<string, object[], ProvidedTypeDefinition>
         {
             public System.Reflection.Assembly assembly;
 
+            public TypeProviderConfig config;
+
+            public FSharpRef<TemplatingProvider> @this;
+
             [System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal Instantiation(System.Reflection.Assembly assembly)
+            internal Instantiation(System.Reflection.Assembly assembly, TypeProviderConfig config, FSharpRef<TemplatingProvider> @this)
             {
                 this.assembly = assembly;
+                this.config = config;
+                this.@this = @this;
             }
 
             public override ProvidedTypeDefinition Invoke(string typeName, object[] args)
             {
                 var template = (string)args[0];
+                var fullPath = System.IO.Path.Combine(config.ResolutionFolder, template);
+                if (System.IO.File.Exists(fullPath))
+                {
+                    TemplateProviderInternals.TemplateFileWatching.WatchTemplateFile(@this, fullPath);
+                    template = System.IO.File.ReadAllText(fullPath, System.Text.Encoding.UTF8);
+                }
                 var matches = RuntimeHelpers.EnumerateFromFunctions<System.Collections.IEnumerator, object>(new ProviderImplementation.ProvidedTypes.ImplementationUtils.EnumeratorFactory(TemplateProviderInternals.TemplateFileWatching.PlaceholderRegex.Matches(template)), ProviderImplementation.ProvidedTypes.ImplementationUtils.MoveNextFunc.Instance, ProviderImplementation.ProvidedTypes.ImplementationUtils.CurrentFunc.Instance);
                 var holes = SeqModule.ToArray(SeqModule.Distinct(SeqModule.Map(HoleName.Instance, matches)));
                 var providedType = new ProvidedTypeDefinition(assembly, "SimpleTemplateTypeProvider", typeName, FSharpOption<Type>.Some(typeof(Templated)), null, null, null, null, null, null);

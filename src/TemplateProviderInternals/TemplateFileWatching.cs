@@ -45,6 +45,9 @@ namespace TemplateProviderInternals
             // window is not seen by them.
             fileSystemWatcher.EnableRaisingEvents = true;
             watcher = fileSystemWatcher;
+            // The watcher lives as long as the provider: the handler keeps it referenced, so it is
+            // not collected, and disposing the provider disposes it.
+            @this2.contents.Disposing += (sender, args) => watcher.Dispose();
             // Each of the four events gets its own invalidator sharing one watcher; whichever
             // fires first invalidates the provider and disposes the watcher, so a template is
             // watched for one change only and must be watched again after the types are rebuilt.
