@@ -16,17 +16,12 @@ namespace SimpleTemplateTypeProvider
     [TypeProvider]
     public class TemplatingProvider : TypeProviderForNamespaces
     {
-        /// <summary>
-        /// The provider itself, held in a reference cell as F# holds a self reference, so that
-        /// watchers created later reach the provider through it.
-        /// </summary>
-        [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        internal FSharpRef<TemplatingProvider> @this;
-
         public TemplatingProvider(TypeProviderConfig config)
             : base(config, null, null, null)
         {
-            @this = new FSharpRef<TemplatingProvider>(this);
+            // The provider itself, in a reference cell as F# holds a self reference, so that
+            // watchers created later reach the provider through it.
+            var @this = new FSharpRef<TemplatingProvider>(this);
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var templateType = new ProvidedTypeDefinition(assembly, "SimpleTemplateTypeProvider", "Template", FSharpOption<Type>.Some(typeof(object)), null, null, null, null, null, null);
             templateType.DefineStaticParameters(FSharpList<ProvidedStaticParameter>.Cons(new ProvidedStaticParameter("template", typeof(string), null), FSharpList<ProvidedStaticParameter>.Empty), new Instantiation(assembly, config, @this));
