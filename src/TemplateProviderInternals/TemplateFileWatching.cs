@@ -33,28 +33,25 @@ namespace TemplateProviderInternals
         /// </summary>
         internal static void WatchTemplateFile(FSharpRef<SimpleTemplateTypeProvider.TemplatingProvider> @this, string fullPath)
         {
-            var @this2 = @this;
-            System.IO.FileSystemWatcher watcher;
-            var fileSystemWatcher = new System.IO.FileSystemWatcher();
-            fileSystemWatcher.Path = System.IO.Path.GetDirectoryName(fullPath);
-            fileSystemWatcher.Filter = System.IO.Path.GetFileName(fullPath);
+            var watcher = new System.IO.FileSystemWatcher();
+            watcher.Path = System.IO.Path.GetDirectoryName(fullPath);
+            watcher.Filter = System.IO.Path.GetFileName(fullPath);
             // Renames and deletions of the template arrive only through the FileName flag; the
             // other flags let ordinary edits raise Changed.
-            fileSystemWatcher.NotifyFilter = System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.DirectoryName | System.IO.NotifyFilters.Attributes | System.IO.NotifyFilters.Size | System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.CreationTime | System.IO.NotifyFilters.Security;
+            watcher.NotifyFilter = System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.DirectoryName | System.IO.NotifyFilters.Attributes | System.IO.NotifyFilters.Size | System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.CreationTime | System.IO.NotifyFilters.Security;
             // Raising starts before the handlers below are attached, so an event in that short
             // window is not seen by them.
-            fileSystemWatcher.EnableRaisingEvents = true;
-            watcher = fileSystemWatcher;
+            watcher.EnableRaisingEvents = true;
             // The watcher lives as long as the provider: the handler keeps it referenced, so it is
             // not collected, and disposing the provider disposes it.
-            @this2.contents.Disposing += (sender, args) => watcher.Dispose();
+            @this.contents.Disposing += (sender, args) => watcher.Dispose();
             // Each of the four events gets its own invalidator sharing one watcher; whichever
             // fires first invalidates the provider and disposes the watcher, so a template is
             // watched for one change only and must be watched again after the types are rebuilt.
-            CommonExtensions.AddToObservable<System.IO.FileSystemEventArgs>(RuntimeHelpers.CreateEvent<System.IO.FileSystemEventHandler, System.IO.FileSystemEventArgs>(new ChangedAdder(watcher), new ChangedRemover(watcher), ChangedHandlerFactory.Instance), CreateInvalidator<System.IO.FileSystemEventArgs>(@this2, watcher));
-            CommonExtensions.AddToObservable<System.IO.RenamedEventArgs>(RuntimeHelpers.CreateEvent<System.IO.RenamedEventHandler, System.IO.RenamedEventArgs>(new RenamedAdder(watcher), new RenamedRemover(watcher), RenamedHandlerFactory.Instance), CreateInvalidator<System.IO.RenamedEventArgs>(@this2, watcher));
-            CommonExtensions.AddToObservable<System.IO.FileSystemEventArgs>(RuntimeHelpers.CreateEvent<System.IO.FileSystemEventHandler, System.IO.FileSystemEventArgs>(new DeletedAdder(watcher), new DeletedRemover(watcher), DeletedHandlerFactory.Instance), CreateInvalidator<System.IO.FileSystemEventArgs>(@this2, watcher));
-            CommonExtensions.AddToObservable<System.IO.FileSystemEventArgs>(RuntimeHelpers.CreateEvent<System.IO.FileSystemEventHandler, System.IO.FileSystemEventArgs>(new CreatedAdder(watcher), new CreatedRemover(watcher), CreatedHandlerFactory.Instance), CreateInvalidator<System.IO.FileSystemEventArgs>(@this2, watcher));
+            CommonExtensions.AddToObservable<System.IO.FileSystemEventArgs>(RuntimeHelpers.CreateEvent<System.IO.FileSystemEventHandler, System.IO.FileSystemEventArgs>(new ChangedAdder(watcher), new ChangedRemover(watcher), ChangedHandlerFactory.Instance), CreateInvalidator<System.IO.FileSystemEventArgs>(@this, watcher));
+            CommonExtensions.AddToObservable<System.IO.RenamedEventArgs>(RuntimeHelpers.CreateEvent<System.IO.RenamedEventHandler, System.IO.RenamedEventArgs>(new RenamedAdder(watcher), new RenamedRemover(watcher), RenamedHandlerFactory.Instance), CreateInvalidator<System.IO.RenamedEventArgs>(@this, watcher));
+            CommonExtensions.AddToObservable<System.IO.FileSystemEventArgs>(RuntimeHelpers.CreateEvent<System.IO.FileSystemEventHandler, System.IO.FileSystemEventArgs>(new DeletedAdder(watcher), new DeletedRemover(watcher), DeletedHandlerFactory.Instance), CreateInvalidator<System.IO.FileSystemEventArgs>(@this, watcher));
+            CommonExtensions.AddToObservable<System.IO.FileSystemEventArgs>(RuntimeHelpers.CreateEvent<System.IO.FileSystemEventHandler, System.IO.FileSystemEventArgs>(new CreatedAdder(watcher), new CreatedRemover(watcher), CreatedHandlerFactory.Instance), CreateInvalidator<System.IO.FileSystemEventArgs>(@this, watcher));
         }
 
         /// <summary>
@@ -64,8 +61,7 @@ namespace TemplateProviderInternals
         /// </summary>
         internal static FSharpFunc<TArgs, Unit> CreateInvalidator<TArgs>(FSharpRef<SimpleTemplateTypeProvider.TemplatingProvider> @this, System.IO.FileSystemWatcher watcher)
         {
-            var @this2 = @this;
-            return new ProviderInvalidator<TArgs>(watcher, @this2);
+            return new ProviderInvalidator<TArgs>(watcher, @this);
         }
 
         /// <summary>
