@@ -159,11 +159,11 @@ namespace TemplateProviderInternals
                 this.callback = callback;
             }
 
-            internal void Invoke(object delegateArg0, System.IO.FileSystemEventArgs delegateArg1)
+            internal void Invoke(object sender, System.IO.FileSystemEventArgs e)
             {
                 // InvokeFast calls both curried arguments in one step instead of building an
                 // intermediate closure per event.
-                FSharpFunc<object, System.IO.FileSystemEventArgs>.InvokeFast<Unit>(callback, delegateArg0, delegateArg1);
+                FSharpFunc<object, System.IO.FileSystemEventArgs>.InvokeFast<Unit>(callback, sender, e);
             }
         }
 
@@ -231,9 +231,9 @@ namespace TemplateProviderInternals
                 this.callback = callback;
             }
 
-            internal void Invoke(object delegateArg0, System.IO.RenamedEventArgs delegateArg1)
+            internal void Invoke(object sender, System.IO.RenamedEventArgs e)
             {
-                FSharpFunc<object, System.IO.RenamedEventArgs>.InvokeFast<Unit>(callback, delegateArg0, delegateArg1);
+                FSharpFunc<object, System.IO.RenamedEventArgs>.InvokeFast<Unit>(callback, sender, e);
             }
         }
 
@@ -298,9 +298,9 @@ namespace TemplateProviderInternals
                 this.callback = callback;
             }
 
-            internal void Invoke(object delegateArg0, System.IO.FileSystemEventArgs delegateArg1)
+            internal void Invoke(object sender, System.IO.FileSystemEventArgs e)
             {
-                FSharpFunc<object, System.IO.FileSystemEventArgs>.InvokeFast<Unit>(callback, delegateArg0, delegateArg1);
+                FSharpFunc<object, System.IO.FileSystemEventArgs>.InvokeFast<Unit>(callback, sender, e);
             }
         }
 
@@ -365,9 +365,9 @@ namespace TemplateProviderInternals
                 this.callback = callback;
             }
 
-            internal void Invoke(object delegateArg0, System.IO.FileSystemEventArgs delegateArg1)
+            internal void Invoke(object sender, System.IO.FileSystemEventArgs e)
             {
-                FSharpFunc<object, System.IO.FileSystemEventArgs>.InvokeFast<Unit>(callback, delegateArg0, delegateArg1);
+                FSharpFunc<object, System.IO.FileSystemEventArgs>.InvokeFast<Unit>(callback, sender, e);
             }
         }
 
