@@ -1,10 +1,5 @@
-using System;
-using System.Linq.Expressions;
-using System.Security;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Microsoft.FSharp.Quotations;
-
 using Microsoft.FSharp.Core.CompilerServices;
 
 namespace TemplateProviderInternals

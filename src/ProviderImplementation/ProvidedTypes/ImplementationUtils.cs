@@ -1,9 +1,4 @@
-using System;
-using System.Linq.Expressions;
-using System.Security;
-using System.Reflection;
 using Microsoft.FSharp.Core;
-using Microsoft.FSharp.Quotations;
 
 namespace ProviderImplementation.ProvidedTypes
 {
