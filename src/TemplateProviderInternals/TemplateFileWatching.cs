@@ -18,9 +18,6 @@ namespace TemplateProviderInternals
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         internal static readonly System.Text.RegularExpressions.Regex PlaceholderRegex;
 
-        [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        internal static int Counter;
-
         /// <summary>
         /// Watches one template file by pointing a watcher at its directory and filtering on its
         /// exact file name. The provider is passed through a reference cell so handlers read its
