@@ -4,7 +4,7 @@ using Microsoft.FSharp.Core.CompilerServices;
 
 namespace TemplateProviderInternals
 {
-    internal static partial class TemplateFileWatching
+    internal static class TemplateFileWatching
     {
 
         static TemplateFileWatching()
@@ -381,7 +381,7 @@ namespace TemplateProviderInternals
         }
 
         [System.Serializable]
-        internal sealed partial class ProviderInvalidator<TArgs> : FSharpFunc<TArgs, Unit>
+        internal sealed class ProviderInvalidator<TArgs> : FSharpFunc<TArgs, Unit>
         {
             public System.IO.FileSystemWatcher watcher;
 
